@@ -251,7 +251,7 @@ namespace ValteMex.Sftp.Service
                 action = SSHActions.NotRequested;
                 SessionType sessionType = GetSessionType(user);
 
-                if (_settings.AllowedOps.HasFlag(AllowedOps.Upload) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
+                if (_settings.AllowedOps.HasFlag(AllowedOperationFlags.Upload) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
                 {
                     // When overwrite is off, an existing file blocks the upload, and this check
                     // comes before any auto-rename.
@@ -328,7 +328,7 @@ namespace ValteMex.Sftp.Service
                 var newPath = System.IO.Path.Combine(user.HomeDir, newName.TrimStart('/'));
                 // Both the source and the destination must lie inside the home folder. The
                 // junction check uses the source's relative path for both.
-                if (_settings.AllowedOps.HasFlag(AllowedOps.Rename) && IsParentDirectory(user.HomeDir, relativePath, newPath) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
+                if (_settings.AllowedOps.HasFlag(AllowedOperationFlags.Rename) && IsParentDirectory(user.HomeDir, relativePath, newPath) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
                 {
                     var message = string.Format("User {0} from IP {1} renaming file at \"{2}\" to \"{3}\".", user.Login, user.RemoteIP, relativePath, newName);
                     myLog.InfoFormat("{0} {1} {2}", LogMessageType.SftpRename, sessionType, message);
@@ -372,7 +372,7 @@ namespace ValteMex.Sftp.Service
                 action = SSHActions.NotRequested;
                 SessionType sessionType = GetSessionType(user);
 
-                if (_settings.AllowedOps.HasFlag(AllowedOps.RemoveDirectory) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
+                if (_settings.AllowedOps.HasFlag(AllowedOperationFlags.RemoveDirectory) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
                 {
                     var message = string.Format("User {0} from IP {1} removing directory at \"{2}\".", user.Login, user.RemoteIP, relativePath);
                     myLog.InfoFormat("{0} {1} {2}", LogMessageType.SftpRemoveDir, sessionType, message);
@@ -416,7 +416,7 @@ namespace ValteMex.Sftp.Service
                 action = SSHActions.NotRequested;
                 SessionType sessionType = GetSessionType(user);
 
-                if (_settings.AllowedOps.HasFlag(AllowedOps.MakeDirectory) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
+                if (_settings.AllowedOps.HasFlag(AllowedOperationFlags.CreateDirectory) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
                 {
                     var message = string.Format("User {0} from IP {1} creating directory at \"{2}\".", user.Login, user.RemoteIP, relativePath);
                     myLog.InfoFormat("{0} {1} {2}", LogMessageType.SftpMakeDir, sessionType, message);
@@ -460,7 +460,7 @@ namespace ValteMex.Sftp.Service
                 action = SSHActions.NotRequested;
                 SessionType sessionType = GetSessionType(user);
 
-                if (_settings.AllowedOps.HasFlag(AllowedOps.ListDirectory) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
+                if (_settings.AllowedOps.HasFlag(AllowedOperationFlags.ListDirectory) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
                 {
                     var message = string.Format("User {0} from IP {1} listing directory at \"{2}\".", user.Login, user.RemoteIP, relativePath);
                     myLog.InfoFormat("{0} {1} {2}", LogMessageType.SftpListDir, sessionType, message);
@@ -504,7 +504,7 @@ namespace ValteMex.Sftp.Service
                 action = SSHActions.NotRequested;
                 SessionType sessionType = GetSessionType(user);
 
-                if (_settings.AllowedOps.HasFlag(AllowedOps.Download) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
+                if (_settings.AllowedOps.HasFlag(AllowedOperationFlags.Download) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
                 {
                     var message = string.Format("User {0} from IP {1} downloading file at \"{2}\".", user.Login, user.RemoteIP, relativePath);
                     myLog.InfoFormat("{0} {1} {2}", LogMessageType.SftpDownload, sessionType, message);
@@ -548,7 +548,7 @@ namespace ValteMex.Sftp.Service
                 action = SSHActions.NotRequested;
                 SessionType sessionType = GetSessionType(user);
 
-                if (_settings.AllowedOps.HasFlag(AllowedOps.Delete) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
+                if (_settings.AllowedOps.HasFlag(AllowedOperationFlags.Delete) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
                 {
                     var message = string.Format("User {0} from IP {1} deleting file at \"{2}\".", user.Login, user.RemoteIP, relativePath);
                     myLog.InfoFormat("{0} {1} {2}", LogMessageType.SftpDeleteFile, sessionType, message);
@@ -727,6 +727,101 @@ namespace ValteMex.Sftp.Service
         }
 
         #region IListener nested class implementation
+
+        /// <summary>
+        /// Runs one server per binding address: new addresses get a configured and started
+        /// server, servers of addresses no longer bound are stopped, and a changed port restarts
+        /// the others. A failure on one address is reported and leaves the rest running.
+        /// </summary>
+        public void Reconfigure(SftpServerSettings settings)
+        {
+            _rwl.AcquireWriterLock(Timeout.Infinite);
+            try
+            {
+                _settings = settings;
+                var addresses = GetBindingAddresses(settings.BindingAddresses ?? new string[0]).ToList();
+
+                foreach (IPAddress address in _servers.Keys.Except(addresses).ToList())
+                {
+                    _servers[address].Stop();
+                    _servers.Remove(address);
+                }
+
+                foreach (IPAddress address in addresses)
+                {
+                    try
+                    {
+                        if (_servers.TryGetValue(address, out wodSSHDComClass server))
+                        {
+                            server.KeepAlives = settings.ClientAliveInterval;
+                            if (server.Port != settings.PortNumber)
+                            {
+                                server.Stop();
+                                server.Start(settings.PortNumber);
+                            }
+                            continue;
+                        }
+
+                        server = CreateServer(address, settings);
+                        ReloadPrivateKey(server);
+                        server.Start(settings.PortNumber);
+                        _servers[address] = server;
+                        LogWodData(server);
+                    }
+                    catch (Exception ex)
+                    {
+                        myLog.Error(string.Format("Can't start the server on {0}:{1}.", address, settings.PortNumber), ex);
+                        OnReconfigureError?.Invoke(ex, address);
+                    }
+                }
+            }
+            finally
+            {
+                _rwl.ReleaseWriterLock();
+            }
+        }
+
+        private wodSSHDComClass CreateServer(IPAddress address, SftpServerSettings settings)
+        {
+            var server = new wodSSHDComClass();
+            server.BindIP = address.ToString();
+            server.UseIPv6 = address.AddressFamily == AddressFamily.InterNetworkV6;
+            server.Port = settings.PortNumber;
+            server.Timeout = ServiceSettings.Default.Timeout;
+            server.EncryptionList = ServiceSettings.Default.EncryptionList;
+            server.HMacList = ServiceSettings.Default.HMacList;
+            server.KeyExchangeList = ServiceSettings.Default.KeyExchangeList;
+            server.KeepAlives = settings.ClientAliveInterval;
+
+            // FIPS mode uses the OpenSSL FIPS module next to the service; it is announced once.
+            server.FIPS = fipsMode;
+            if (fipsMode && !isFipsModeInitialized)
+            {
+                myLog.InfoFormat("FIPS mode with the OpenSSL module configuration {0}.", GetOpenSslFipsModulePath());
+                isFipsModeInitialized = true;
+            }
+
+            if (ServiceSettings.Default.EnableSshdLogging)
+            {
+                server.DebugFile = GetSshdLogName();
+            }
+
+            server.LoginPassword += sshd_LoginPassword;
+            server.ServiceRequest += sshd_ServiceRequest;
+            server.ServiceStart += sshd_ServiceStart;
+            server.StateChanged += sshd_StateChanged;
+            server.Disconnected += sshd_Disconnected;
+            server.SftpUploadFile += sshd_SftpUploadFile;
+            server.SftpDownloadFile += sshd_SftpDownloadFile;
+            server.SftpDeleteFile += sshd_SftpDeleteFile;
+            server.SftpMakeDir += sshd_SftpMakeDir;
+            server.SftpRemoveDir += sshd_SftpRemoveDir;
+            server.SftpListDir += sshd_SftpListDir;
+            server.SftpRename += sshd_SftpRename;
+            server.SftpProgress += sshd_SftpProgress;
+            server.SftpTransferComplete += sshd_SftpTransferComplete;
+            return server;
+        }
 
         public void ReloadPrivateKey()
         {
