@@ -771,6 +771,7 @@ namespace ValteMex.Sftp.Service
                     catch (Exception ex)
                     {
                         myLog.Error(string.Format("Can't start the server on {0}:{1}.", address, settings.PortNumber), ex);
+                        _servers.Remove(address);
                         OnReconfigureError?.Invoke(ex, address);
                     }
                 }
