@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using ValteMex.Sftp.Service;
@@ -38,13 +37,14 @@ namespace ValteMex.Sftp.Tests
 				var stream = client.GetStream();
 				var reader = new StreamReader(stream);
 				var writer = new StreamWriter(stream) { AutoFlush = true, NewLine = "\n" };
-				var answers = new[] { reader.ReadLine() }.ToList();
+				reader.ReadLine();
+				var answers = new System.Collections.Generic.List<string>();
 				foreach (string command in commands)
 				{
 					writer.WriteLine(command);
 					answers.Add(reader.ReadLine().Split(' ')[0]);
 				}
-				return answers.Skip(1).ToArray();
+				return answers.ToArray();
 			}
 		}
 

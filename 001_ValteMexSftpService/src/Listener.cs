@@ -787,7 +787,6 @@ namespace ValteMex.Sftp.Service
             var server = new wodSSHDComClass();
             server.BindIP = address.ToString();
             server.UseIPv6 = address.AddressFamily == AddressFamily.InterNetworkV6;
-            server.Port = settings.PortNumber;
             server.Timeout = ServiceSettings.Default.Timeout;
             server.EncryptionList = ServiceSettings.Default.EncryptionList;
             server.HMacList = ServiceSettings.Default.HMacList;

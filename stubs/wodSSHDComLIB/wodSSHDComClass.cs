@@ -64,9 +64,8 @@ namespace wodSSHDComLIB
 		public void Start(int port)
 		{
 			Port = port;
-			var address = IPAddress.Parse(BindIP);
-			var tcp = new TcpListener(address, port);
-			if (address.AddressFamily == AddressFamily.InterNetworkV6)
+			var tcp = new TcpListener(IPAddress.Parse(BindIP), port);
+			if (UseIPv6)
 			{
 				tcp.Server.SetSocketOption(SocketOptionLevel.IPv6, SocketOptionName.IPv6Only, true);
 			}
@@ -123,8 +122,8 @@ namespace wodSSHDComLIB
 				string line;
 				while ((line = ReadLine(stream)) != null)
 				{
-					Trace(user.RemoteIP + " > " + line.Split(' ')[0]);
 					string[] parts = line.Split(new[] { ' ' }, 3);
+					Trace(user.RemoteIP + " > " + parts[0]);
 					string command = parts[0].ToUpperInvariant();
 					string argument = line.Length > parts[0].Length ? line.Substring(parts[0].Length + 1) : "";
 					if (command == "QUIT")
