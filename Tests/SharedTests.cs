@@ -7,7 +7,7 @@ namespace ValteMex.Sftp.Tests
 {
 	public class SharedTests
 	{
-		private sealed class TempConstants : ISftpConstants
+		internal sealed class TempConstants : ISftpConstants
 		{
 			public string Path;
 			public TimeSpan SettingsReloadWait => TimeSpan.FromSeconds(1);
@@ -18,7 +18,7 @@ namespace ValteMex.Sftp.Tests
 			public string SettingsFilename => System.IO.Path.GetFileName(Path);
 		}
 
-		private sealed class ListLogger : IScpServerLogger
+		internal sealed class ListLogger : IScpServerLogger
 		{
 			public int Errors;
 			public void Error(string msg, Exception exception) => Errors++;

@@ -202,10 +202,10 @@ namespace ValteMex.Sftp.Service
 
         private bool HasJunctionInPath(string scpRoot, string path)
         {
-            // Only the folder part of the relative path is checked, split on backslashes. A bare
-            // file name yields one empty segment, so just the root is tested, and a null folder
-            // name yields no segments.
-            string[] nested = System.IO.Path.GetDirectoryName(path)?.Split('\\') ?? new string[] { };
+            // Only the folder part of the relative path is checked, split on the directory
+            // separator. A bare file name yields one empty segment, so just the root is tested,
+            // and a null folder name yields no segments.
+            string[] nested = System.IO.Path.GetDirectoryName(path)?.Split(System.IO.Path.DirectorySeparatorChar) ?? new string[] { };
 
             string checkPath = scpRoot;
 
@@ -274,7 +274,7 @@ namespace ValteMex.Sftp.Service
                         var fileDirectory = Path.GetDirectoryName(resolvedPath);
                         var newFileName = Path.GetFileNameWithoutExtension(resolvedPath) + DateTime.Now.ToString("_MM-dd-yy_HH-mm-ss");
                         var newFileExtension = Path.GetExtension(resolvedPath);
-                        var newResolvedPath = $"{fileDirectory}\\{newFileName}{newFileExtension}";
+                        var newResolvedPath = $"{fileDirectory}{Path.DirectorySeparatorChar}{newFileName}{newFileExtension}";
 
                         File.Move(resolvedPath, newResolvedPath);
 
@@ -716,7 +716,7 @@ namespace ValteMex.Sftp.Service
         private static string GetSshdLogName()
         {
             Guid guid = Guid.NewGuid();
-            string directoryPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), @"ValteMex\Sshd");
+            string directoryPath = System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "ValteMex", "Sshd");
 
             if (!Directory.Exists(directoryPath))
             {

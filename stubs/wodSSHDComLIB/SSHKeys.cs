@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using Org.BouncyCastle.Asn1.Sec;
 using Org.BouncyCastle.Crypto;
 using Org.BouncyCastle.Crypto.Digests;
@@ -10,6 +11,7 @@ using Org.BouncyCastle.Crypto.Generators;
 using Org.BouncyCastle.Crypto.Parameters;
 using Org.BouncyCastle.OpenSsl;
 using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
 
 namespace wodSSHDComLIB
 {
@@ -65,9 +67,11 @@ namespace wodSSHDComLIB
 			}
 		}
 
+		/// <summary>Each key's type and SHA-256 fingerprint, as a client sees the host keys.</summary>
 		public override string ToString()
 		{
-			return string.Join(",", keys.Keys);
+			return string.Join(",", keys.Select(k => k.Key + ":" + Convert.ToBase64String(DigestUtilities.CalculateDigest("SHA-256",
+				SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(k.Value.Public).GetDerEncoded())).TrimEnd('=')));
 		}
 	}
 }

@@ -3,10 +3,18 @@
 //   LOGIN <login> <password>   raises LoginPassword
 //   SFTP | SCP [<path>]        raises ServiceRequest, then ServiceStart when allowed
 //   QUIT                       ends the connection
+// Once a service has started, file commands take paths relative to the user's HomeDir; each
+// raises its event with the client's path and the full path, and acts only when allowed, on the
+// path the handler gave back:
+//   PUT <length> <path>        then <length> bytes: SftpUploadFile, SftpProgress, SftpTransferComplete
+//   GET <path>                 answered "OK <length>" and the bytes: SftpDownloadFile
+//   DEL <path>, REN <path> <new path>, MKDIR <path>, RMDIR <path>
+//   LIST [<path>]              answered "OK <count>" and one entry a line, folders ending in "/"
 // A connection that ends raises StateChanged and Disconnected.
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -95,30 +103,31 @@ namespace wodSSHDComLIB
 				while (true)
 				{
 					var client = tcp.AcceptTcpClient();
+					var user = new SSHUser { RemoteIP = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString() };
 					lock (clients)
 					{
 						clients.Add(client);
 					}
-					new Thread(() => Serve(client)) { IsBackground = true }.Start();
+					new Thread(() => Serve(client, user)) { IsBackground = true }.Start();
 				}
 			}
-			catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException)
+			catch (Exception ex) when (ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
 			{
 				// The listener was stopped.
 			}
 		}
 
-		private void Serve(TcpClient client)
+		private void Serve(TcpClient client, SSHUser user)
 		{
-			var user = new SSHUser { RemoteIP = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString() };
 			var state = SSHStates.Connected;
 			int services = 0;
-			client.ReceiveTimeout = Timeout * 1000;
+			bool started = false;
 			Trace("Connection from " + user.RemoteIP);
 			try
 			{
-				var stream = new BufferedStream(client.GetStream());
-				Reply(stream, "OK " + ServerName);
+				client.ReceiveTimeout = Timeout * 1000;
+				var stream = client.GetStream();
+				Reply(stream, "OK " + ServerName + " " + Keys);
 				string line;
 				while ((line = ReadLine(stream)) != null)
 				{
@@ -156,18 +165,20 @@ namespace wodSSHDComLIB
 							Reply(stream, "ERR service refused");
 							continue;
 						}
+						started = true;
 						Raise(() => ServiceStart?.Invoke(user, index, type, command.ToLowerInvariant()));
 						Reply(stream, "OK " + command.ToLowerInvariant() + " started");
 					}
-					else
+					else if (!started || !FileCommand(user, command, argument, stream))
 					{
 						Reply(stream, state == SSHStates.Connected ? "ERR not logged in" : "ERR unknown command");
 					}
 				}
 				user.ExitDescription = "Client disconnected.";
 			}
-			catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException)
+			catch (Exception ex) when (ex is IOException || ex is SocketException || ex is ObjectDisposedException || ex is InvalidOperationException)
 			{
+				// Stop may close the connection at any point, even before it is served.
 				user.ExitReason = 1;
 				user.ExitDescription = ex.Message;
 			}
@@ -181,6 +192,146 @@ namespace wodSSHDComLIB
 				ChangeState(user, ref state, SSHStates.Disconnected);
 				Raise(() => Disconnected?.Invoke(user));
 				Trace("Disconnected " + user.RemoteIP + ": " + user.ExitDescription);
+			}
+		}
+
+		/// <summary>Carries out a file command; false when the command is not one.</summary>
+		private bool FileCommand(SSHUser user, string command, string argument, Stream stream)
+		{
+			string[] args = argument.Split(new[] { ' ' }, 2);
+			byte[] data = null;
+			if (command == "PUT")
+			{
+				if (args.Length != 2 || !int.TryParse(args[0], out int length) || length < 0)
+				{
+					Reply(stream, "ERR usage: PUT <length> <path>");
+					return true;
+				}
+				// The bytes are read before the request, so a refusal leaves the connection in step.
+				data = new byte[length];
+				for (int read = 0, n; read < length; read += n)
+				{
+					if ((n = stream.Read(data, read, length - read)) == 0)
+					{
+						throw new EndOfStreamException();
+					}
+				}
+				argument = args[1];
+			}
+			FileRequestHandler request;
+			switch (command)
+			{
+				case "PUT": request = SftpUploadFile; break;
+				case "GET": request = SftpDownloadFile; break;
+				case "DEL": request = SftpDeleteFile; break;
+				case "MKDIR": request = SftpMakeDir; break;
+				case "RMDIR": request = SftpRemoveDir; break;
+				case "LIST": request = SftpListDir; argument = argument.Length == 0 ? "." : argument; break;
+				case "REN": request = null; break;
+				default: return false;
+			}
+			try
+			{
+				string path = command == "REN" ? args[0] : argument;
+				string resolved = Resolve(user, path);
+				string newName = args.Length == 2 ? args[1] : "";
+				var action = SSHActions.NotRequested;
+				if (request == null)
+				{
+					Raise(() => SftpRename?.Invoke(user, path, ref resolved, ref newName, ref action));
+				}
+				else
+				{
+					Raise(() => request(user, path, ref resolved, ref action));
+				}
+				if (action != SSHActions.Allow)
+				{
+					Reply(stream, "ERR " + command.ToLowerInvariant() + " refused");
+					return true;
+				}
+				switch (command)
+				{
+					case "PUT":
+						using (var file = File.Create(resolved))
+						{
+							Transfer(user, new MemoryStream(data), file, data.Length);
+						}
+						user.BytesUpload += data.Length;
+						Reply(stream, "OK " + data.Length);
+						break;
+					case "GET":
+						data = File.ReadAllBytes(resolved);
+						Reply(stream, "OK " + data.Length);
+						Transfer(user, new MemoryStream(data), stream, data.Length);
+						stream.Flush();
+						user.BytesDownload += data.Length;
+						break;
+					case "DEL":
+						if (!File.Exists(resolved))
+						{
+							throw new FileNotFoundException("No such file.", path);
+						}
+						File.Delete(resolved);
+						Reply(stream, "OK deleted");
+						break;
+					case "REN":
+						// The new name is resolved as the Listener checks it: relative to HomeDir.
+						Directory.Move(resolved, Path.Combine(user.HomeDir, newName.TrimStart('/')));
+						Reply(stream, "OK renamed");
+						break;
+					case "MKDIR":
+						Directory.CreateDirectory(resolved);
+						Reply(stream, "OK created");
+						break;
+					case "RMDIR":
+						Directory.Delete(resolved);
+						Reply(stream, "OK removed");
+						break;
+					default:
+						var entries = new DirectoryInfo(resolved).GetFileSystemInfos().OrderBy(e => e.Name).ToList();
+						Reply(stream, "OK " + entries.Count);
+						entries.ForEach(e => Reply(stream, e.Name + (e is DirectoryInfo ? "/" : "")));
+						break;
+				}
+			}
+			catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException || ex is ArgumentException || ex is NotSupportedException)
+			{
+				// A failed network write fails here again and ends the connection.
+				Reply(stream, "ERR " + ex.Message);
+			}
+			return true;
+		}
+
+		/// <summary>
+		/// The full path of a client's path, as handed to the events. An existing folder ends in a
+		/// separator, as a drive root does, so that the root folder itself can be listed.
+		/// </summary>
+		private static string Resolve(SSHUser user, string path)
+		{
+			string full = Path.GetFullPath(Path.Combine(user.HomeDir, path));
+			return Directory.Exists(full) ? full.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar : full;
+		}
+
+		/// <summary>Copies a transfer in BufferSize pieces, raising SftpProgress after each.</summary>
+		private void Transfer(SSHUser user, Stream from, Stream to, long total)
+		{
+			bool successful = false;
+			try
+			{
+				var buffer = new byte[BufferSize];
+				long position = 0;
+				int n;
+				while ((n = from.Read(buffer, 0, buffer.Length)) > 0)
+				{
+					to.Write(buffer, 0, n);
+					position += n;
+					Raise(() => SftpProgress?.Invoke(user, (int)position, (int)(position >> 32), (int)total, (int)(total >> 32)));
+				}
+				successful = true;
+			}
+			finally
+			{
+				Raise(() => SftpTransferComplete?.Invoke(user, successful));
 			}
 		}
 
