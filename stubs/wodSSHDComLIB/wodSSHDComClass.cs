@@ -103,7 +103,18 @@ namespace wodSSHDComLIB
 				while (true)
 				{
 					var client = tcp.AcceptTcpClient();
-					var user = new SSHUser { RemoteIP = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString() };
+					SSHUser user;
+					try
+					{
+						// Set before the connection is listed, as Stop may close it from then on.
+						client.ReceiveTimeout = Timeout * 1000;
+						user = new SSHUser { RemoteIP = ((IPEndPoint)client.Client.RemoteEndPoint).Address.ToString() };
+					}
+					catch (SocketException)
+					{
+						client.Close();
+						continue;
+					}
 					lock (clients)
 					{
 						clients.Add(client);
@@ -125,7 +136,6 @@ namespace wodSSHDComLIB
 			Trace("Connection from " + user.RemoteIP);
 			try
 			{
-				client.ReceiveTimeout = Timeout * 1000;
 				var stream = client.GetStream();
 				Reply(stream, "OK " + ServerName + " " + Keys);
 				string line;
