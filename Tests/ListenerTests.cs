@@ -93,7 +93,10 @@ namespace ValteMex.Sftp.Tests
 			public string Read(int count)
 			{
 				var data = new byte[count];
-				for (int read = 0; read < count; read += stream.Read(data, read, count - read)) { }
+				for (int read = 0, n; read < count; read += n)
+				{
+					if ((n = stream.Read(data, read, count - read)) == 0) throw new EndOfStreamException();
+				}
 				return Encoding.UTF8.GetString(data);
 			}
 
