@@ -1056,6 +1056,8 @@ namespace ScpServerTray
 			// undo the save.
 			this._settings = sftpServerSettings;
 			SftpServerSettings.WriteSettings(sftpServerSettings);
+			AppSettings.Default.CloseButtonMinimizes = this.CloseButtonMinimizes;
+			AppSettings.Default.Save();
 			base.DialogResult = DialogResult.OK;
 			this.Hide();
 			try
@@ -1178,6 +1180,7 @@ namespace ScpServerTray
 				this.RunOnLogin = TaskSchedulerHelper.IsLoginTaskScheduled();
 			}
 			this.Settings = SftpServerSettings.ReadSettings();
+			this.CloseButtonMinimizes = AppSettings.Default.CloseButtonMinimizes;
 			this.ResetServiceStatus();
 		}
 

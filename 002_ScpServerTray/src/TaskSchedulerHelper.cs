@@ -1,0 +1,43 @@
+using System.Diagnostics;
+using System.Reflection;
+
+namespace ScpServerTray
+{
+	/// <summary>
+	/// Starts the tray at logon through a scheduled task, created, deleted and queried with
+	/// schtasks.
+	/// </summary>
+	public static class TaskSchedulerHelper
+	{
+		private const string TaskName = "ValteMexSftpTray";
+
+		public static void ScheduleLoginTask()
+		{
+			Run("/Create /F /SC ONLOGON /TN " + TaskName + " /TR \"\\\"" + Assembly.GetEntryAssembly().Location + "\\\"\"");
+		}
+
+		public static void UnscheduleLoginTask()
+		{
+			Run("/Delete /F /TN " + TaskName);
+		}
+
+		public static bool IsLoginTaskScheduled()
+		{
+			return Run("/Query /TN " + TaskName) == 0;
+		}
+
+		private static int Run(string arguments)
+		{
+			ProcessStartInfo startInfo = new ProcessStartInfo("schtasks", arguments);
+			startInfo.UseShellExecute = false;
+			startInfo.CreateNoWindow = true;
+			startInfo.RedirectStandardOutput = true;
+			using (Process process = Process.Start(startInfo))
+			{
+				process.StandardOutput.ReadToEnd();
+				process.WaitForExit();
+				return process.ExitCode;
+			}
+		}
+	}
+}
