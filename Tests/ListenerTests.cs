@@ -19,7 +19,7 @@ namespace ValteMex.Sftp.Tests
 		// Host keys are generated once and reused by every test run.
 		private static readonly string KeyFolder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "ValteMexSftpTests")).FullName;
 
-		private static int FreePort()
+		internal static int FreePort()
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();

@@ -1,5 +1,5 @@
 using System.Diagnostics;
-using System.Reflection;
+using System.Windows.Forms;
 
 namespace ScpServerTray
 {
@@ -13,7 +13,7 @@ namespace ScpServerTray
 
 		public static void ScheduleLoginTask()
 		{
-			Run("/Create /F /SC ONLOGON /TN " + TaskName + " /TR \"\\\"" + Assembly.GetEntryAssembly().Location + "\\\"\"");
+			Run("/Create /F /SC ONLOGON /TN " + TaskName + " /TR \"\\\"" + Application.ExecutablePath + "\\\"\"");
 		}
 
 		public static void UnscheduleLoginTask()
