@@ -1,4 +1,5 @@
 using System;
+using System.Configuration;
 using System.Diagnostics;
 using System.Drawing;
 using System.IO;
@@ -183,6 +184,8 @@ namespace ValteMex.Sftp.Tests
 			Assert.Equal(30, written.ClientAliveInterval);
 			Assert.Equal(root, written.RootDirectory);
 			Assert.True(written.Users.Validate("alice", "secret") && written.Users.Validate("bob", "pass"));
+			// As on the next start, the tray's own setting is read again from the user's file.
+			((ApplicationSettingsBase)typeof(SettingsForm).Assembly.GetType("ScpServerTray.AppSettings").GetProperty("Default").GetValue(null)).Reload();
 			using (var again = Open())
 			{
 				Assert.Equal(runOnLogin, again.RunOnLogin);
