@@ -103,7 +103,7 @@ namespace ValteMex.Sftp.Tests
 			public void Dispose() => tcp.Close();
 		}
 
-		private static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+		internal static string NewFolder() => Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 
 		/// <summary>Every file and folder under the root, with the files' contents.</summary>
 		private static string Disk(string root) => string.Join("|", Directory.GetFileSystemEntries(root, "*", SearchOption.AllDirectories)

@@ -28,7 +28,7 @@ namespace ValteMex.Sftp.Tests
 
 		private readonly byte[] saved = File.Exists(SettingsFile) ? File.ReadAllBytes(SettingsFile) : null;
 
-		private readonly string root = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+		private readonly string root = ListenerTests.NewFolder();
 
 		public TrayTests()
 		{
