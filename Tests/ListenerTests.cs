@@ -320,6 +320,7 @@ namespace ValteMex.Sftp.Tests
 			string root = settings.RootDirectory = Directory.CreateDirectory(Path.Combine(outside, "root")).FullName;
 			Directory.CreateDirectory(Path.Combine(outside, "sub"));
 			File.WriteAllText(Path.Combine(outside, "sub", "secret.txt"), "secret");
+			File.WriteAllText(Path.Combine(root, "a.txt"), "a");
 			System.Diagnostics.Process.Start("ln", "-s " + outside + " " + Path.Combine(root, "link")).WaitForExit();
 			var listener = new Listener(KeyFolder, false);
 			try
@@ -332,8 +333,10 @@ namespace ValteMex.Sftp.Tests
 					Assert.StartsWith("ERR", client.Send("LIST .."));
 					Assert.StartsWith("ERR", client.Put("../new.txt", "x"));
 					Assert.StartsWith("ERR", client.Send("GET link/sub/secret.txt"));
+					Assert.StartsWith("ERR", client.Send("REN a.txt link/moved.txt"));
 				}
 				Assert.False(File.Exists(Path.Combine(outside, "new.txt")));
+				Assert.False(File.Exists(Path.Combine(outside, "moved.txt")));
 
 				settings.AllowDirectoryJunctions = true;
 				listener.Reconfigure(settings);
@@ -394,7 +397,9 @@ namespace ValteMex.Sftp.Tests
 				new SettingsProvider(constants, logger), new FIPSHelper());
 			var keysReloaded = new ManualResetEventSlim();
 			var settingsReloaded = new ManualResetEventSlim();
+			var keyReloadFailed = new ManualResetEventSlim();
 			service.KeyReloadFinished += s => keysReloaded.Set();
+			service.OnKeyReloadError += (s, ex) => keyReloadFailed.Set();
 			service.SettingsReloadFinished += s => settingsReloaded.Set();
 			void Write(SftpServerSettings settings)
 			{
@@ -412,6 +417,9 @@ namespace ValteMex.Sftp.Tests
 				Assert.True(File.Exists(Path.Combine(folder, "sftp.ecdsa")));
 				string created = new Client(first).Greeting;
 
+				// A half-written key fails to load; the next good key is still seen.
+				File.WriteAllText(Path.Combine(folder, "sftp.ecdsa"), "-----BEGIN");
+				Assert.True(keyReloadFailed.Wait(20000));
 				var keys = new wodSSHDComLIB.SSHKeys();
 				keys.Generate(wodSSHDComLIB.SSHKeyTypes.SKT_EC_DSA, 384);
 				keys.Save(wodSSHDComLIB.SSHKeyTypes.SKT_EC_DSA, Path.Combine(folder, "sftp.ecdsa"));

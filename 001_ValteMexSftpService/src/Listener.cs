@@ -326,9 +326,9 @@ namespace ValteMex.Sftp.Service
                 // The new name is relative to the home folder. The leading slash is trimmed so
                 // that Combine does not treat it as rooted and drop the home folder.
                 var newPath = System.IO.Path.Combine(user.HomeDir, newName.TrimStart('/'));
-                // Both the source and the destination must lie inside the home folder. The
-                // junction check uses the source's relative path for both.
-                if (_settings.AllowedOps.HasFlag(AllowedOperationFlags.Rename) && IsParentDirectory(user.HomeDir, relativePath, newPath) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
+                // Both the source and the destination must lie inside the home folder, and the
+                // junction check walks each one's own relative path.
+                if (_settings.AllowedOps.HasFlag(AllowedOperationFlags.Rename) && IsParentDirectory(user.HomeDir, newName, newPath) && IsParentDirectory(user.HomeDir, relativePath, resolvedPath))
                 {
                     var message = string.Format("User {0} from IP {1} renaming file at \"{2}\" to \"{3}\".", user.Login, user.RemoteIP, relativePath, newName);
                     myLog.InfoFormat("{0} {1} {2}", LogMessageType.SftpRename, sessionType, message);

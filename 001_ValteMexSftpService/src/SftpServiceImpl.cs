@@ -137,8 +137,14 @@ namespace ValteMex.Sftp.Service
 				// Watcher events are paused so changes seen during the key reload don't schedule
 				// another one.
 				_fsWatcher.EnableRaisingEvents = false;
-				_listener.ReloadPrivateKey();
-				_fsWatcher.EnableRaisingEvents = true;
+				try
+				{
+					_listener.ReloadPrivateKey();
+				}
+				finally
+				{
+					_fsWatcher.EnableRaisingEvents = true;
+				}
 				log.InfoFormat( "{0} {1} {2}", LogMessageType.Helper, SessionType.Unknown, "Reloaded private key." );
 				KeyReloadFinished?.Invoke(this);
 			}
