@@ -78,6 +78,25 @@ namespace ValteMex.Sftp.Tests
 			button.PerformClick();
 		}
 
+		/// <summary>Answers the next message box as a user does, and gives its caption once it has been answered.</summary>
+		private static Func<string> Answer(DialogResult result)
+		{
+			string caption = null;
+			var timer = new System.Windows.Forms.Timer { Interval = 100 };
+			timer.Tick += (sender, e) =>
+			{
+				Form box = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm");
+				if (box != null)
+				{
+					timer.Dispose();
+					caption = box.Text;
+					box.DialogResult = result;
+				}
+			};
+			timer.Start();
+			return () => caption;
+		}
+
 		private static void StopService()
 		{
 			if (File.Exists(LockFile) && int.TryParse(File.ReadAllText(LockFile).Trim(), out int pid))
@@ -171,6 +190,13 @@ namespace ValteMex.Sftp.Tests
 				Field<TextBox>(form, "txtUsername").Text = "bob";
 				Field<TextBox>(form, "txtPassword").Text = "pass";
 				Click(form, "btnUserUpdate");
+				// A new password for alice survives a Cancel in the prompt, and Apply saves it.
+				Field<ListBox>(form, "lbxUsers").SelectedItem = "alice";
+				Field<TextBox>(form, "txtPassword").Text = "changed";
+				Answer(DialogResult.Cancel);
+				Field<ListBox>(form, "lbxUsers").SelectedItem = "bob";
+				Assert.Equal("changed", Field<TextBox>(form, "txtPassword").Text);
+				Click(form, "btnUserUpdate");
 				runOnLogin = form.RunOnLogin = !form.RunOnLogin;
 				closeMinimizes = form.CloseButtonMinimizes = !form.CloseButtonMinimizes;
 				Click(form, "btnOK");
@@ -183,7 +209,7 @@ namespace ValteMex.Sftp.Tests
 			Assert.Equal(new[] { "127.0.0.1", "10.0.0.0/8", "::1" }, written.BindingAddresses);
 			Assert.Equal(30, written.ClientAliveInterval);
 			Assert.Equal(root, written.RootDirectory);
-			Assert.True(written.Users.Validate("alice", "secret") && written.Users.Validate("bob", "pass"));
+			Assert.True(written.Users.Validate("alice", "changed") && written.Users.Validate("bob", "pass"));
 			// As on the next start, the tray's own setting is read again from the user's file.
 			((ApplicationSettingsBase)typeof(SettingsForm).Assembly.GetType("ScpServerTray.AppSettings").GetProperty("Default").GetValue(null)).Reload();
 			using (var again = Open())
@@ -223,6 +249,24 @@ namespace ValteMex.Sftp.Tests
 				Assert.NotEqual(DialogResult.OK, form.DialogResult);
 			}
 			Assert.Equal(before, File.ReadAllBytes(SettingsFile));
+		}
+
+		[Fact]
+		public void CreateDirectoryMakesAMissingRootFolderAndSaysWhenItCannot()
+		{
+			WriteSettings(ListenerTests.FreePort());
+			using (var form = Open())
+			{
+				var create = Field<ToolStripMenuItem>(form, "tsmiCreateDir");
+				Field<TextBox>(form, "txtRootDir").Text = Path.Combine(root, "new", "sub");
+				create.PerformClick();
+				Assert.True(Directory.Exists(Path.Combine(root, "new", "sub")));
+
+				Field<TextBox>(form, "txtRootDir").Text = "/sys/sftp/sub";
+				var answered = Answer(DialogResult.OK);
+				create.PerformClick();
+				Assert.Equal("Error", answered());
+			}
 		}
 	}
 }

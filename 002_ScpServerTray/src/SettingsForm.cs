@@ -667,20 +667,28 @@ namespace ScpServerTray
 			// the first pass climbs to "D:\a", whose parent exists, and creates it. The next pass
 			// creates "D:\a\b", and the last finds the parent present, creates "D:\a\b\c" and
 			// leaves the loop.
+			// A folder that cannot be created, for lack of rights for example, is reported.
 			string text = this.txtRootDir.Text.Trim().TrimEnd(Path.DirectorySeparatorChar);
-			while (!Directory.Exists(text))
+			try
 			{
-				DirectoryInfo parent = Directory.GetParent(text);
-				if (parent.Exists)
+				while (!Directory.Exists(text))
 				{
-					Directory.CreateDirectory(text);
-					break;
+					DirectoryInfo parent = Directory.GetParent(text);
+					if (parent.Exists)
+					{
+						Directory.CreateDirectory(text);
+						break;
+					}
+					while (!parent.Parent.Exists)
+					{
+						parent = parent.Parent;
+					}
+					parent.Create();
 				}
-				while (!parent.Parent.Exists)
-				{
-					parent = parent.Parent;
-				}
-				parent.Create();
+			}
+			catch (Exception ex)
+			{
+				MessageBox.Show(this, "Cannot create directory.\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
 			// Re-runs validation so the create button hides once the folder exists.
 			this.txtRootDir_TextChanged(null, null);
@@ -807,11 +815,12 @@ namespace ScpServerTray
 		/// </summary>
 		private bool PromptLeaveExistingUserEdit()
 		{
+			DialogResult num = DialogResult.None;
 			try
 			{
 				if (this._userEditingExisting && this.txtPassword.Text.Length > 0)
 				{
-					DialogResult num = MessageBox.Show(this, "Save changes to user \"" + this.txtUsername.Text + "\"?", "Save changes?", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Asterisk);
+					num = MessageBox.Show(this, "Save changes to user \"" + this.txtUsername.Text + "\"?", "Save changes?", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Asterisk);
 					if (num == DialogResult.Cancel)
 					{
 						// The handler is detached while the user is reselected, so the change does
@@ -830,11 +839,14 @@ namespace ScpServerTray
 			}
 			finally
 			{
-				// Runs on every path, Cancel included, so the editing flag is reset and both boxes
-				// are emptied.
-				this._userEditingExisting = false;
-				this.txtUsername.Clear();
-				this.txtPassword.Clear();
+				// Runs on every path but Cancel, which keeps the edit, so the editing flag is reset
+				// and both boxes are emptied.
+				if (num != DialogResult.Cancel)
+				{
+					this._userEditingExisting = false;
+					this.txtUsername.Clear();
+					this.txtPassword.Clear();
+				}
 			}
 		}
 
@@ -896,6 +908,11 @@ namespace ScpServerTray
 
 		private void txtPassword_TextChanged(object sender, EventArgs e)
 		{
+			// While an existing user is loaded, a typed password enables Apply.
+			if (this._userEditingExisting)
+			{
+				this.btnUserUpdate.Enabled = this.txtPassword.Text.Length > 0;
+			}
 		}
 
 		private void txtUsername_KeyDown(object sender, KeyEventArgs e)
@@ -1063,7 +1080,7 @@ namespace ScpServerTray
 			try
 			{
 				// Before Windows major version 6 the logon start is kept in the registry; from 6
-				// on it uses a scheduled logon task. Any exception is swallowed, after the form
+				// on it uses a scheduled logon task. Any exception is reported, after the form
 				// has already been hidden.
 				if (Environment.OSVersion.Version.Major < 6)
 				{
@@ -1085,8 +1102,9 @@ namespace ScpServerTray
 					TaskSchedulerHelper.UnscheduleLoginTask();
 				}
 			}
-			catch (Exception)
+			catch (Exception ex)
 			{
+				MessageBox.Show("Cannot change the start at logon.\n" + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 			}
 		}
 
