@@ -232,9 +232,9 @@ namespace ScpServerTray
 
 		private Timer tmServicePoll;
 
-		private ToolStripMenuItem toolStripMenuItem2;
+		private ToolStripMenuItem helpToolStripMenuItem;
 
-		private ToolStripMenuItem toolStripMenuItem1;
+		private ToolStripMenuItem aboutToolStripMenuItem;
 
 		/// <summary>
 		/// The getter and setter are not symmetric: the setter only copies the value into the
@@ -260,28 +260,27 @@ namespace ScpServerTray
 				this.cbFileAllowOverwrite.Checked = value.AllowFileOverwrite;
 				// Maps the two allow flags to one combo value: SCP and SFTP both on gives Both,
 				// SCP alone gives SCP, and SCP off gives SFTP whatever AllowSftp holds.
-				TransferProtocol selectedItem = TransferProtocol.Both;
+				TransferProtocol protocol;
 				if (value.AllowScp)
 				{
-					selectedItem = ((!value.AllowSftp) ? TransferProtocol.SCP : TransferProtocol.Both);
+					protocol = value.AllowSftp ? TransferProtocol.Both : TransferProtocol.SCP;
 				}
 				else
 				{
-					selectedItem = TransferProtocol.SFTP;
+					protocol = TransferProtocol.SFTP;
 				}
-				this.cmbProtocol.SelectedItem = selectedItem;
+				this.cmbProtocol.SelectedItem = protocol;
 				this.cmbSshVersion.SelectedItem = SSHVersion.SSH2;
 				this.txtClientAliveInterval.Text = value.ClientAliveInterval.ToString();
 				this.lbxIpAddresses.Items.Clear();
-				bool flag = false;
-				bool flag2 = false;
-				string[] bindingAddresses = value.BindingAddresses;
-				foreach (string text in bindingAddresses)
+				bool bindsAnyIPv4 = false;
+				bool bindsAnyIPv6 = false;
+				foreach (string address in value.BindingAddresses)
 				{
 					// Entries that fail to parse, and IPv6 entries on a host without IPv6, are
 					// left out of the list box, so a later OK in custom mode saves only what
 					// remains.
-					if (!ParseNet(text, out var addr, out var _))
+					if (!ParseNet(address, out var addr, out _))
 					{
 						continue;
 					}
@@ -291,15 +290,15 @@ namespace ScpServerTray
 					}
 					if (addr.Equals(IPAddress.Any))
 					{
-						flag = true;
+						bindsAnyIPv4 = true;
 					}
 					if (addr.Equals(IPAddress.IPv6Any))
 					{
-						flag2 = true;
+						bindsAnyIPv6 = true;
 					}
-					this.lbxIpAddresses.Items.Add(text);
+					this.lbxIpAddresses.Items.Add(address);
 				}
-				if (flag && (!Socket.OSSupportsIPv6 || flag2))
+				if (bindsAnyIPv4 && (!Socket.OSSupportsIPv6 || bindsAnyIPv6))
 				{
 					this.rbIpBindAll.Checked = true;
 				}
@@ -315,10 +314,9 @@ namespace ScpServerTray
 				this.lbxUsers.Items.Clear();
 				if (this._users != null)
 				{
-					ICollection usernames = this._users.GetUsernames();
-					foreach (string item in usernames)
+					foreach (string username in this._users.GetUsernames())
 					{
-						this.lbxUsers.Items.Add(item);
+						this.lbxUsers.Items.Add(username);
 						// Clear is enabled once any name is listed; an empty set leaves its state
 						// unchanged.
 						this.btnUsersClear.Enabled = true;
@@ -405,8 +403,7 @@ namespace ScpServerTray
 				this.errProvider.SetError(this.txtIpEntry, string.Empty);
 				return;
 			}
-			ushort mask;
-			if (!ParseNet(this.txtIpEntry.Text, out var addr, out mask))
+			if (!ParseNet(this.txtIpEntry.Text, out var addr, out _))
 			{
 				this.btnIpAdd.Enabled = false;
 				this.errProvider.SetError(this.txtIpEntry, "Please enter a valid IP address or IP address plus subnet mask in CIDR notation.");
@@ -438,16 +435,16 @@ namespace ScpServerTray
 			}
 			if (net.Contains("/"))
 			{
-				string[] array = net.Split('/');
-				if (array.Length != 2)
+				string[] parts = net.Split('/');
+				if (parts.Length != 2)
 				{
 					return false;
 				}
-				if (!IPAddress.TryParse(array[0], out addr))
+				if (!IPAddress.TryParse(parts[0], out addr))
 				{
 					return false;
 				}
-				if (!ushort.TryParse(array[1], out mask))
+				if (!ushort.TryParse(parts[1], out mask))
 				{
 					return false;
 				}
@@ -496,7 +493,7 @@ namespace ScpServerTray
 			}
 			foreach (string item in this.lbxIpAddresses.Items)
 			{
-				if (ParseNet(item, out var addr2, out var mask2) && addr2.Equals(addr) && mask == mask2)
+				if (ParseNet(item, out var listedAddr, out var listedMask) && listedAddr.Equals(addr) && mask == listedMask)
 				{
 					this.lbxIpAddresses.SelectedItem = item;
 					return;
@@ -543,8 +540,7 @@ namespace ScpServerTray
 		{
 			// Selected items are copied first, because removing from Items changes SelectedItems
 			// while it is being enumerated.
-			ArrayList arrayList = new ArrayList(this.lbxIpAddresses.SelectedItems);
-			foreach (object item in arrayList)
+			foreach (object item in new ArrayList(this.lbxIpAddresses.SelectedItems))
 			{
 				this.lbxIpAddresses.Items.Remove(item);
 			}
@@ -605,8 +601,8 @@ namespace ScpServerTray
 		/// </summary>
 		private void txtRootDir_TextChanged(object sender, EventArgs e)
 		{
-			string text = this.txtRootDir.Text.Trim();
-			if (text.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
+			string rootDir = this.txtRootDir.Text.Trim();
+			if (rootDir.IndexOfAny(Path.GetInvalidPathChars()) >= 0)
 			{
 				this.errProvider.SetError(this.btnRootBrowse, "Illegal characters in path.");
 				this.btnDirNoExist.Visible = false;
@@ -615,7 +611,7 @@ namespace ScpServerTray
 			{
 				try
 				{
-					if (!Path.IsPathRooted(text))
+					if (!Path.IsPathRooted(rootDir))
 					{
 						this.btnDirNoExist.Visible = false;
 						return;
@@ -668,15 +664,15 @@ namespace ScpServerTray
 			// creates "D:\a\b", and the last finds the parent present, creates "D:\a\b\c" and
 			// leaves the loop.
 			// A folder that cannot be created, for lack of rights for example, is reported.
-			string text = this.txtRootDir.Text.Trim().TrimEnd(Path.DirectorySeparatorChar);
+			string directory = this.txtRootDir.Text.Trim().TrimEnd(Path.DirectorySeparatorChar);
 			try
 			{
-				while (!Directory.Exists(text))
+				while (!Directory.Exists(directory))
 				{
-					DirectoryInfo parent = Directory.GetParent(text);
+					DirectoryInfo parent = Directory.GetParent(directory);
 					if (parent.Exists)
 					{
-						Directory.CreateDirectory(text);
+						Directory.CreateDirectory(directory);
 						break;
 					}
 					while (!parent.Parent.Exists)
@@ -709,12 +705,12 @@ namespace ScpServerTray
 			folderBrowserDialog.RootFolder = Environment.SpecialFolder.MyComputer;
 			folderBrowserDialog.ShowNewFolderButton = true;
 			folderBrowserDialog.Description = "Choose a directory to serve as the root for the SFTP/SCP server.";
-			string text = this.txtRootDir.Text.Trim();
+			string rootDir = this.txtRootDir.Text.Trim();
 			// Only a rooted path is used as the starting selection; a relative or empty entry
 			// leaves the dialog at its root folder.
-			if (Path.IsPathRooted(text))
+			if (Path.IsPathRooted(rootDir))
 			{
-				folderBrowserDialog.SelectedPath = text;
+				folderBrowserDialog.SelectedPath = rootDir;
 			}
 			if (folderBrowserDialog.ShowDialog(this) == DialogResult.OK)
 			{
@@ -815,13 +811,13 @@ namespace ScpServerTray
 		/// </summary>
 		private bool PromptLeaveExistingUserEdit()
 		{
-			DialogResult num = DialogResult.None;
+			DialogResult answer = DialogResult.None;
 			try
 			{
 				if (this._userEditingExisting && this.txtPassword.Text.Length > 0)
 				{
-					num = MessageBox.Show(this, "Save changes to user \"" + this.txtUsername.Text + "\"?", "Save changes?", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Asterisk);
-					if (num == DialogResult.Cancel)
+					answer = MessageBox.Show(this, "Save changes to user \"" + this.txtUsername.Text + "\"?", "Save changes?", MessageBoxButtons.YesNoCancel, MessageBoxIcon.Asterisk);
+					if (answer == DialogResult.Cancel)
 					{
 						// The handler is detached while the user is reselected, so the change does
 						// not re-enter lbxUsers_SelectedIndexChanged and prompt again.
@@ -830,7 +826,7 @@ namespace ScpServerTray
 						this.lbxUsers.SelectedIndexChanged += lbxUsers_SelectedIndexChanged;
 						return true;
 					}
-					if (num == DialogResult.Yes)
+					if (answer == DialogResult.Yes)
 					{
 						this._users.Add(this.txtUsername.Text, this.txtPassword.Text);
 					}
@@ -841,7 +837,7 @@ namespace ScpServerTray
 			{
 				// Runs on every path but Cancel, which keeps the edit, so the editing flag is reset
 				// and both boxes are emptied.
-				if (num != DialogResult.Cancel)
+				if (answer != DialogResult.Cancel)
 				{
 					this._userEditingExisting = false;
 					this.txtUsername.Clear();
@@ -860,8 +856,7 @@ namespace ScpServerTray
 		{
 			// Copied first for the same reason as the address list; each name is removed from the
 			// working set and the list box together.
-			ArrayList arrayList = new ArrayList(this.lbxUsers.SelectedItems);
-			foreach (object item in arrayList)
+			foreach (object item in new ArrayList(this.lbxUsers.SelectedItems))
 			{
 				this._users.Remove(item.ToString());
 				this.lbxUsers.Items.Remove(item);
@@ -986,9 +981,9 @@ namespace ScpServerTray
 			}
 			// The interval must fit a short and be non-negative: "300" passes, "-5" parses but
 			// fails, and "40000" or "abc" fail to parse.
-			if (!short.TryParse(this.txtClientAliveInterval.Text, out var result) || result < 0)
+			if (!short.TryParse(this.txtClientAliveInterval.Text, out var clientAliveInterval) || clientAliveInterval < 0)
 			{
-				this.errProvider.SetError(this.txtClientAliveInterval, "The value has to be between 0 and " + 32767);
+				this.errProvider.SetError(this.txtClientAliveInterval, "The value has to be between 0 and " + short.MaxValue);
 				this.tabControl1.SelectTab(this.tpBindings);
 				return;
 			}
@@ -1010,7 +1005,7 @@ namespace ScpServerTray
 				switch ((TransferProtocol)this.cmbProtocol.SelectedItem)
 				{
 				case TransferProtocol.Both:
-					sftpServerSettings.AllowSftp = (sftpServerSettings.AllowScp = true);
+					sftpServerSettings.AllowSftp = sftpServerSettings.AllowScp = true;
 					break;
 				case TransferProtocol.SFTP:
 					sftpServerSettings.AllowScp = false;
@@ -1024,18 +1019,18 @@ namespace ScpServerTray
 			}
 			else
 			{
-				sftpServerSettings.AllowScp = (sftpServerSettings.AllowSftp = true);
+				sftpServerSettings.AllowScp = sftpServerSettings.AllowSftp = true;
 			}
-			sftpServerSettings.ClientAliveInterval = result;
+			sftpServerSettings.ClientAliveInterval = clientAliveInterval;
 			if (this.rbIpBindAll.Checked)
 			{
 				if (Socket.OSSupportsIPv6)
 				{
-					sftpServerSettings.BindingAddresses = new string[2] { "0.0.0.0", "::" };
+					sftpServerSettings.BindingAddresses = new[] { "0.0.0.0", "::" };
 				}
 				else
 				{
-					sftpServerSettings.BindingAddresses = new string[1] { "0.0.0.0" };
+					sftpServerSettings.BindingAddresses = new[] { "0.0.0.0" };
 				}
 			}
 			else
@@ -1048,26 +1043,26 @@ namespace ScpServerTray
 					this.errProvider.SetError(this.rbIpCustom, "Please enter at least one IP address, or select \"Bind to all local IP addresses\".");
 					return;
 				}
-				List<string> list = new List<string>();
+				List<string> addresses = new List<string>();
 				foreach (object item in this.lbxIpAddresses.Items)
 				{
-					list.Add(item.ToString());
+					addresses.Add(item.ToString());
 				}
 				// If ValidateAddresses rejects the list, the form returns to the addresses tab
 				// without saving.
-				if (!SftpServerSettings.ValidateAddresses(list.ToArray()))
+				if (!SftpServerSettings.ValidateAddresses(addresses.ToArray()))
 				{
 					this.tabControl1.SelectTab(this.tpBindings);
 					return;
 				}
-				sftpServerSettings.BindingAddresses = list.ToArray();
+				sftpServerSettings.BindingAddresses = addresses.ToArray();
 			}
 			// The up-down control's 1 to 65535 range ensures the cast fits a ushort.
 			sftpServerSettings.PortNumber = (ushort)this.nudPortNum.Value;
 			sftpServerSettings.RootDirectory = this.txtRootDir.Text.Trim();
 			// An empty user set is saved as null; the Settings setter turns null back into an
 			// empty set.
-			sftpServerSettings.Users = ((this._users.Count == 0) ? null : this._users);
+			sftpServerSettings.Users = this._users.Count == 0 ? null : this._users;
 			sftpServerSettings.AllowAnonymousLogin = this.cbAllowAnonymousLogin.Checked;
 			// Settings are written before the logon choice is applied, so a failure there cannot
 			// undo the save.
@@ -1117,13 +1112,12 @@ namespace ScpServerTray
 		{
 			try
 			{
-				Dictionary<string, bool> dictionary = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
-				string[] logicalDrives = Environment.GetLogicalDrives();
-				foreach (string key in logicalDrives)
+				Dictionary<string, bool> drives = new Dictionary<string, bool>(StringComparer.InvariantCultureIgnoreCase);
+				foreach (string drive in Environment.GetLogicalDrives())
 				{
-					dictionary.Add(key, true);
+					drives.Add(drive, true);
 				}
-				if (dictionary.ContainsKey(Path.GetPathRoot(path)))
+				if (drives.ContainsKey(Path.GetPathRoot(path)))
 				{
 					return true;
 				}
@@ -1254,20 +1248,20 @@ namespace ScpServerTray
 			this.ResetServiceStatus();
 		}
 
-		private void toolStripMenuItem1_Click(object sender, EventArgs e)
+		private void aboutToolStripMenuItem_Click(object sender, EventArgs e)
 		{
 			new AboutForm().ShowDialog(this);
 		}
 
-		private void toolStripMenuItem2_Click(object sender, EventArgs e)
+		private void helpToolStripMenuItem_Click(object sender, EventArgs e)
 		{
 			// Builds a file URL to Help\SCPServer.htm in the folder of the entry executable. If
 			// starting it throws, a fallback web page is opened instead.
-			string text = "file://" + Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + Path.DirectorySeparatorChar + "Help" + Path.DirectorySeparatorChar;
-			text += "SCPServer.htm";
+			string helpUrl = "file://" + Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + Path.DirectorySeparatorChar + "Help" + Path.DirectorySeparatorChar;
+			helpUrl += "SCPServer.htm";
 			try
 			{
-				Process.Start(text);
+				Process.Start(helpUrl);
 			}
 			catch (Exception)
 			{
@@ -1383,8 +1377,8 @@ namespace ScpServerTray
 			this.exitToolStripMenuItem1 = new ToolStripMenuItem();
 			this.trayIcon = new NotifyIcon(this.components);
 			this.tmServicePoll = new Timer(this.components);
-			this.toolStripMenuItem1 = new ToolStripMenuItem();
-			this.toolStripMenuItem2 = new ToolStripMenuItem();
+			this.aboutToolStripMenuItem = new ToolStripMenuItem();
+			this.helpToolStripMenuItem = new ToolStripMenuItem();
 			this.tabControl1.SuspendLayout();
 			this.tpGeneral.SuspendLayout();
 			this.groupBox3.SuspendLayout();
@@ -1988,7 +1982,7 @@ namespace ScpServerTray
 			this.btnCancel.UseVisualStyleBackColor = true;
 			this.btnCancel.Click += this.btnCancel_Click;
 			this.cmsCreateDir.ImageScalingSize = new Size(24, 24);
-			this.cmsCreateDir.Items.AddRange(new ToolStripItem[1] { this.tsmiCreateDir });
+			this.cmsCreateDir.Items.AddRange(new ToolStripItem[] { this.tsmiCreateDir });
 			this.cmsCreateDir.Name = "cmsCreateDir";
 			this.cmsCreateDir.Size = new Size(212, 34);
 			this.tsmiCreateDir.Name = "tsmiCreateDir";
@@ -1997,7 +1991,7 @@ namespace ScpServerTray
 			this.tsmiCreateDir.Click += this.tsmiCreateDir_Click;
 			this.errProvider.ContainerControl = this;
 			this.cmsTray.ImageScalingSize = new Size(24, 24);
-			this.cmsTray.Items.AddRange(new ToolStripItem[10] { this.openValteMexSFTPSCPServerToolStripMenuItem, this.toolStripSeparator4, this.tsmiStartFromTray, this.tsmiStopFromTray, this.toolStripMenuItem2, this.toolStripMenuItem1, this.toolStripSeparator3, this.openRootFolderToolStripMenuItem, this.toolStripSeparator5, this.exitToolStripMenuItem1 });
+			this.cmsTray.Items.AddRange(new ToolStripItem[] { this.openValteMexSFTPSCPServerToolStripMenuItem, this.toolStripSeparator4, this.tsmiStartFromTray, this.tsmiStopFromTray, this.helpToolStripMenuItem, this.aboutToolStripMenuItem, this.toolStripSeparator3, this.openRootFolderToolStripMenuItem, this.toolStripSeparator5, this.exitToolStripMenuItem1 });
 			this.cmsTray.Name = "cmsTray";
 			this.cmsTray.Size = new Size(388, 232);
 			this.openValteMexSFTPSCPServerToolStripMenuItem.Font = new Font("Tahoma", 8.25f, FontStyle.Bold);
@@ -2041,14 +2035,14 @@ namespace ScpServerTray
 			this.tmServicePoll.Enabled = true;
 			this.tmServicePoll.Interval = 2000;
 			this.tmServicePoll.Tick += this.tmServicePoll_Tick;
-			this.toolStripMenuItem1.Name = "toolStripMenuItem1";
-			this.toolStripMenuItem1.Size = new Size(387, 30);
-			this.toolStripMenuItem1.Text = "About";
-			this.toolStripMenuItem1.Click += this.toolStripMenuItem1_Click;
-			this.toolStripMenuItem2.Name = "toolStripMenuItem2";
-			this.toolStripMenuItem2.Size = new Size(387, 30);
-			this.toolStripMenuItem2.Text = "Help";
-			this.toolStripMenuItem2.Click += this.toolStripMenuItem2_Click;
+			this.aboutToolStripMenuItem.Name = "aboutToolStripMenuItem";
+			this.aboutToolStripMenuItem.Size = new Size(387, 30);
+			this.aboutToolStripMenuItem.Text = "About";
+			this.aboutToolStripMenuItem.Click += this.aboutToolStripMenuItem_Click;
+			this.helpToolStripMenuItem.Name = "helpToolStripMenuItem";
+			this.helpToolStripMenuItem.Size = new Size(387, 30);
+			this.helpToolStripMenuItem.Text = "Help";
+			this.helpToolStripMenuItem.Click += this.helpToolStripMenuItem_Click;
 			base.AutoScaleDimensions = new SizeF(9f, 20f);
 			base.AutoScaleMode = AutoScaleMode.Font;
 			base.CancelButton = this.btnCancel;
