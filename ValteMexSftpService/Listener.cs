@@ -726,7 +726,7 @@ namespace ValteMex.Sftp.Service
             return System.IO.Path.Combine(directoryPath, "sshd_" + guid + ".txt");
         }
 
-        #region IListener nested class implementation
+        #region IListener implementation
 
         /// <summary>
         /// Runs one server per binding address: new addresses get a configured and started
@@ -970,15 +970,15 @@ namespace ValteMex.Sftp.Service
 
             // Each local address is listed at most once, even when it falls inside several
             // configured networks.
-            foreach (IPAddress localhost in Dns.GetHostEntry(String.Empty).AddressList)
+            foreach (IPAddress localAddress in Dns.GetHostEntry(String.Empty).AddressList)
             {
                 foreach (IPAddress network in nets.Keys)
                 {
-                    if (BelongsToSubnet(localhost, network, nets[network]))
+                    if (BelongsToSubnet(localAddress, network, nets[network]))
                     {
-                        if (!result.Contains(localhost))
+                        if (!result.Contains(localAddress))
                         {
-                            result.Add(localhost);
+                            result.Add(localAddress);
                         }
                         break;
                     }
@@ -1002,7 +1002,7 @@ namespace ValteMex.Sftp.Service
 
         private static Dictionary<IPAddress, int> ConvertNets(IEnumerable<string> nets)
         {
-            Dictionary<IPAddress, int> d = new Dictionary<IPAddress, int>();
+            Dictionary<IPAddress, int> prefixLengths = new Dictionary<IPAddress, int>();
 
             foreach (string section in nets)
             {
@@ -1040,7 +1040,7 @@ namespace ValteMex.Sftp.Service
                                         continue;
                                 }
                                 // A duplicate address keeps the prefix of the last entry seen.
-                                d[ipAddress] = cidrMask;
+                                prefixLengths[ipAddress] = cidrMask;
                             }
                         }
                     }
@@ -1068,7 +1068,7 @@ namespace ValteMex.Sftp.Service
                                 default:
                                     continue;
                             }
-                            d[ipAddress] = cidrMask;
+                            prefixLengths[ipAddress] = cidrMask;
                         }
                     }
                 }
@@ -1076,17 +1076,17 @@ namespace ValteMex.Sftp.Service
 
             // A wildcard on either family replaces every other entry. The result holds only the
             // wildcards, with prefix 0, so the listener binds to all addresses.
-            if (d.ContainsKey(IPAddress.Any) || d.ContainsKey(IPAddress.IPv6Any))
+            if (prefixLengths.ContainsKey(IPAddress.Any) || prefixLengths.ContainsKey(IPAddress.IPv6Any))
             {
-                d.Clear();
-                d[IPAddress.Any] = 0;
+                prefixLengths.Clear();
+                prefixLengths[IPAddress.Any] = 0;
                 if (Socket.OSSupportsIPv6)
                 {
-                    d[IPAddress.IPv6Any] = 0;
+                    prefixLengths[IPAddress.IPv6Any] = 0;
                 }
             }
 
-            return d;
+            return prefixLengths;
         }
 
         private static bool BelongsToSubnet(IPAddress addr, IPAddress net, int cidrMask)
@@ -1124,31 +1124,31 @@ namespace ValteMex.Sftp.Service
             {
                 cidrMask = Math.Min(cidrMask, 128);
 
-                ulong subnetMaskLo = ulong.MaxValue;
                 ulong subnetMaskHi = ulong.MaxValue;
+                ulong subnetMaskLo = ulong.MaxValue;
                 if (cidrMask < 64)
                 {
-                    subnetMaskHi = 0;
-                    subnetMaskLo = subnetMaskLo << (64 - cidrMask);
+                    subnetMaskLo = 0;
+                    subnetMaskHi = subnetMaskHi << (64 - cidrMask);
                 }
                 else
                 {
-                    subnetMaskHi = cidrMask == 64 ? 0UL : subnetMaskHi << (128 - cidrMask);
+                    subnetMaskLo = cidrMask == 64 ? 0UL : subnetMaskLo << (128 - cidrMask);
                 }
 
                 byte[] bytesNet = net.GetAddressBytes();
                 Array.Reverse(bytesNet);
                 ulong netLo = BitConverter.ToUInt64(bytesNet, 0);
                 ulong netHi = BitConverter.ToUInt64(bytesNet, 8);
-                netLo = netLo & subnetMaskHi;
-                netHi = netHi & subnetMaskLo;
+                netLo = netLo & subnetMaskLo;
+                netHi = netHi & subnetMaskHi;
 
                 byte[] bytes = addr.GetAddressBytes();
                 Array.Reverse(bytes);
                 ulong ipLo = BitConverter.ToUInt64(bytes, 0);
                 ulong ipHi = BitConverter.ToUInt64(bytes, 8);
 
-                if (((ipLo & subnetMaskHi) == netLo) && ((ipHi & subnetMaskLo) == netHi))
+                if (((ipLo & subnetMaskLo) == netLo) && ((ipHi & subnetMaskHi) == netHi))
                 {
                     return true;
                 }

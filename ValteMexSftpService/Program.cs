@@ -1,7 +1,7 @@
 using System;
 using System.Runtime.InteropServices;
 using System.ServiceProcess;
-using global::ValteMex.Logging;
+using ValteMex.Logging;
 
 namespace ValteMex.Sftp.Service
 {

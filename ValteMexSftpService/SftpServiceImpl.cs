@@ -86,7 +86,7 @@ namespace ValteMex.Sftp.Service
             _fsWatcher.Created += FileChangedHandler;
 			// A rename is handled under both the new and the old name, so moving a file into place
 			// or away both count.
-			_fsWatcher.Renamed += RenameStubHandler;
+			_fsWatcher.Renamed += FileRenamedHandler;
 			_fsWatcher.EnableRaisingEvents = true;
 		    log.InfoFormat( "{0} {1} {2}", LogMessageType.Helper, SessionType.Unknown, fipsHelper.IsFipsEnabled( settings ) 
 		        ? "Started in FIPS compliant mode (only SSH2 is allowed)." 
@@ -173,7 +173,7 @@ namespace ValteMex.Sftp.Service
 			}
 	    }
 
-		private void RenameStubHandler(object sender, RenamedEventArgs e)
+		private void FileRenamedHandler(object sender, RenamedEventArgs e)
 		{
 			FileChangedHandler(sender, e);
 			FileChangedHandler(sender, new FileSystemEventArgs( e.ChangeType, Path.GetFullPath(e.OldFullPath), Path.GetFileName(e.OldFullPath) ) );
@@ -214,7 +214,7 @@ namespace ValteMex.Sftp.Service
 					_lastSettingsChange = now;
 					_tmrSettingsReload.Stop();
 					_tmrSettingsReload.Start();
-					var seconds = (int)(_tmrKeyReload.Interval / 1000);
+					var seconds = (int)(_tmrSettingsReload.Interval / 1000);
 					log.InfoFormat( "{0} {1} {2}", LogMessageType.Helper, SessionType.Unknown, "Detected change in settings file; reloading settings in " + seconds + " seconds." );
 				}
 				// Raised for every event that gets past the 1-second check, unrelated files
